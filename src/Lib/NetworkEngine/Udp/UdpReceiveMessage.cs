@@ -1,0 +1,4 @@
+namespace Lib.NetworkEngine.Udp
+{ 
+    public delegate void InfoEventClientDelegate(byte[] data, string remoteIp);
+}
