@@ -1,0 +1,96 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Lib.NetworkEngine.Tcp;
+
+namespace Lib.Tests;
+
+public class ServerTests
+{
+    private static readonly string[] Messages = ["first", "second message"];
+
+    /// <summary>Sends "first", an empty frame and "second message" in two pieces, then closes.</summary>
+    private static void SendFrames(int port)
+    {
+        using var socket = Net.Connect(port);
+        socket.Send(Net.Frame(Encoding.UTF8.GetBytes(Messages[0])));
+        socket.Send(Net.Frame([]));
+        byte[] second = Net.Frame(Encoding.UTF8.GetBytes(Messages[1]));
+        socket.Send(second[..9]);
+        Thread.Sleep(100); // lets the first piece arrive on its own
+        socket.Send(second[9..]);
+        socket.Shutdown(SocketShutdown.Both);
+    }
+
+    private static string[] Texts(IEnumerable<BufferData> data) =>
+        data.Select(d => Encoding.UTF8.GetString(d.Buffer, 0, d.RealLength)).ToArray();
+
+    [Fact]
+    public void TcpServerReadsFramesAndReportsSessions()
+    {
+        int port = Net.FreePort();
+        var received = new ConcurrentQueue<BufferData>();
+        var sessions = new ConcurrentQueue<int>();
+        using var server = new TcpServer(IPAddress.Loopback, port, "TcpServerTest.log", 4)
+        {
+            ReceiveMessage = received.Enqueue,
+            SessionChange = sessions.Enqueue,
+        };
+
+        SendFrames(port);
+
+        Net.Until(() => sessions.Count == 2);
+        Assert.Equal([1, 0], sessions);
+        Assert.Equal(Messages, Texts(received));
+        Assert.All(received, d => Assert.Equal(("127.0.0.1", "127.0.0.1"), (d.RemoteIp, d.LocalIp)));
+    }
+
+    [Fact]
+    public void TcpServerReConnectMovesToTheNewPort()
+    {
+        int oldPort = Net.FreePort(), newPort = Net.FreePort();
+        var received = new ConcurrentQueue<BufferData>();
+        using var server = new TcpServer(IPAddress.Loopback, oldPort, "TcpServerTest.log", 4) { ReceiveMessage = received.Enqueue };
+
+        server.ReConnect(IPAddress.Loopback, newPort);
+
+        Assert.Throws<SocketException>(() => Net.Connect(oldPort).Dispose());
+        SendFrames(newPort);
+        Net.Until(() => received.Count == 2);
+        Assert.Equal(Messages, Texts(received));
+    }
+
+    [Fact]
+    public void TcpServerSyncReadsFramesAndReportsSessions()
+    {
+        int port = Net.FreePort();
+        var received = new ConcurrentQueue<BufferData>();
+        var sessions = new ConcurrentQueue<int>();
+        using var server = new TcpServerSync(IPAddress.Loopback, port, "TcpServerSyncTest.log", 4)
+        {
+            ReceiveMessage = received.Enqueue,
+            SessionChange = sessions.Enqueue,
+        };
+
+        SendFrames(port);
+
+        Net.Until(() => sessions.Count == 2);
+        Assert.Equal([1, 0], sessions);
+        Assert.Equal(Messages, Texts(received));
+        Assert.All(received, d => Assert.Equal(("127.0.0.1", "127.0.0.1"), (d.RemoteIp, d.LocalIp)));
+    }
+
+    [Fact]
+    public void TcpServerExportHandsOnRawPayloads()
+    {
+        int port = Net.FreePort();
+        var received = new ConcurrentQueue<byte[]>();
+        using var server = new TcpServerExport(IPAddress.Loopback, port, "TcpServerExportTest.log", 4) { ReceiveMessage = received.Enqueue };
+
+        SendFrames(port);
+
+        Net.Until(() => received.Count == 2);
+        Assert.Equal(Messages, received.Select(Encoding.UTF8.GetString));
+    }
+}
