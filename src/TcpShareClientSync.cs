@@ -327,6 +327,8 @@ namespace Lib.NetworkEngine.Tcp
                     disposedValue = true;
                     _autoResetEvent.Set();
                     ReceiveMessage = null;
+                    try { _socket?.Shutdown(SocketShutdown.Both); } catch { }
+                    try { _socket?.Close(); } catch { }
                     Logger.Info(_logType, "Destroy system at " + IpAddress?.ToString());
                 }
             }

@@ -126,4 +126,19 @@ public class ShareTests
         client.SendMsg(Bytes("again"));
         Net.Until(() => atService.Count == 1);
     }
+
+    [Fact]
+    public void ShareClientSyncDisposeClosesItsSession()
+    {
+        int port = Net.FreePort();
+        var sessions = new ConcurrentQueue<int>();
+        using var service = new TcpShareService(IPAddress.Loopback, port, "ShareDisposeTest.log") { SessionChange = sessions.Enqueue };
+        var client = new TcpShareClientSync(IPAddress.Loopback, port, "ShareDisposeTest.log");
+        Net.Until(() => client.IsConnected && sessions.Count == 1);
+
+        client.Dispose();
+
+        Net.Until(() => sessions.Count == 2);
+        Assert.Equal([1, 0], sessions);
+    }
 }
