@@ -247,7 +247,7 @@ namespace Lib.NetworkEngine.Tcp
 
             if (_sessions != null)
             {
-                _sessions.TryRemove(session.RemoteIp, out var tempSession);
+                _sessions.TryRemove(new KeyValuePair<string, Session>(session.RemoteIp, session));
 
                 SessionChange?.Invoke(_sessions.Count);
                 Logger.Info(LogType, $"remove client ip: {session.RemoteIp}, client port: {session.RemotePort}");

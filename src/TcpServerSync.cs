@@ -257,7 +257,7 @@ public class TcpServerSync : IDisposable
         session.Close();
         if (_sessions != null)
         {
-            _sessions.TryRemove(session.RemoteIp, out var s);
+            _sessions.TryRemove(new KeyValuePair<string, Session>(session.RemoteIp, session));
             SessionChange?.Invoke(_sessions.Count);
             Logger.Info(LogType, $"remove client ip: {session.RemoteIp}, client port: {session.RemotePort}");
             Logger.Info(LogType, $"client count {_sessions.Count}.");

@@ -93,4 +93,28 @@ public class ServerTests
         Net.Until(() => received.Count == 2);
         Assert.Equal(Messages, received.Select(Encoding.UTF8.GetString));
     }
+
+    [Theory]
+    [InlineData(nameof(TcpServer))]
+    [InlineData(nameof(TcpServerSync))]
+    [InlineData(nameof(TcpServerExport))]
+    public void ANewSessionFromTheSameIpReplacesTheOldAndStays(string server)
+    {
+        int port = Net.FreePort();
+        var sessions = new ConcurrentQueue<int>();
+        using IDisposable _ = server switch
+        {
+            nameof(TcpServer) => new TcpServer(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
+            nameof(TcpServerSync) => new TcpServerSync(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
+            _ => new TcpServerExport(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
+        };
+        using var older = Net.Connect(port);
+        Net.Until(() => sessions.Count == 1);
+
+        using var newer = Net.Connect(port);
+
+        // the newer session is added and the older one's reader closes: both report one session
+        Net.Until(() => sessions.Count == 3);
+        Assert.Equal(1, sessions.Last());
+    }
 }
