@@ -102,14 +102,16 @@ public class ServerTests
     {
         int port = Net.FreePort();
         var sessions = new ConcurrentQueue<int>();
+        int received = 0;
         using IDisposable _ = server switch
         {
-            nameof(TcpServer) => new TcpServer(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
-            nameof(TcpServerSync) => new TcpServerSync(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
-            _ => new TcpServerExport(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue },
+            nameof(TcpServer) => new TcpServer(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue, ReceiveMessage = d => received++ },
+            nameof(TcpServerSync) => new TcpServerSync(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue, ReceiveMessage = d => received++ },
+            _ => new TcpServerExport(IPAddress.Loopback, port, "ReplaceTest.log", 4) { SessionChange = sessions.Enqueue, ReceiveMessage = d => received++ },
         };
         using var older = Net.Connect(port);
-        Net.Until(() => sessions.Count == 1);
+        older.Send(Net.Frame([1]));
+        Net.Until(() => received == 1); // the older session's reader is running
 
         using var newer = Net.Connect(port);
 
