@@ -26,17 +26,17 @@ public class ServerTests
     private static string[] Texts(IEnumerable<BufferData> data) =>
         data.Select(d => Encoding.UTF8.GetString(d.Buffer, 0, d.RealLength)).ToArray();
 
-    [Fact]
-    public void TcpServerReadsFramesAndReportsSessions()
+    [Theory]
+    [InlineData(nameof(TcpServer))]
+    [InlineData(nameof(TcpServerSync))]
+    public void ServersReadFramesAndReportSessions(string server)
     {
         int port = Net.FreePort();
         var received = new ConcurrentQueue<BufferData>();
         var sessions = new ConcurrentQueue<int>();
-        using var server = new TcpServer(IPAddress.Loopback, port, "TcpServerTest.log", 4)
-        {
-            ReceiveMessage = received.Enqueue,
-            SessionChange = sessions.Enqueue,
-        };
+        using IDisposable _ = server == nameof(TcpServer)
+            ? new TcpServer(IPAddress.Loopback, port, "TcpServerTest.log", 4) { ReceiveMessage = received.Enqueue, SessionChange = sessions.Enqueue }
+            : new TcpServerSync(IPAddress.Loopback, port, "TcpServerSyncTest.log", 4) { ReceiveMessage = received.Enqueue, SessionChange = sessions.Enqueue };
 
         SendFrames(port);
 
@@ -59,26 +59,6 @@ public class ServerTests
         SendFrames(newPort);
         Net.Until(() => received.Count == 2);
         Assert.Equal(Messages, Texts(received));
-    }
-
-    [Fact]
-    public void TcpServerSyncReadsFramesAndReportsSessions()
-    {
-        int port = Net.FreePort();
-        var received = new ConcurrentQueue<BufferData>();
-        var sessions = new ConcurrentQueue<int>();
-        using var server = new TcpServerSync(IPAddress.Loopback, port, "TcpServerSyncTest.log", 4)
-        {
-            ReceiveMessage = received.Enqueue,
-            SessionChange = sessions.Enqueue,
-        };
-
-        SendFrames(port);
-
-        Net.Until(() => sessions.Count == 2);
-        Assert.Equal([1, 0], sessions);
-        Assert.Equal(Messages, Texts(received));
-        Assert.All(received, d => Assert.Equal(("127.0.0.1", "127.0.0.1"), (d.RemoteIp, d.LocalIp)));
     }
 
     [Fact]
