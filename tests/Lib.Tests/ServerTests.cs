@@ -50,6 +50,7 @@ public class ServerTests
     public void TcpServerReConnectMovesToTheNewPort()
     {
         int oldPort = Net.FreePort(), newPort = Net.FreePort();
+        while (newPort == oldPort) newPort = Net.FreePort();
         var received = new ConcurrentQueue<BufferData>();
         using var server = new TcpServer(IPAddress.Loopback, oldPort, "TcpServerTest.log", 4) { ReceiveMessage = received.Enqueue };
 
