@@ -82,6 +82,7 @@ namespace Lib.NetworkEngine.Tcp
             if (disposedValue)
             {
                 Logger.Info(LogType, "[OnAccept]stop to OnAccept client.");
+                try { ((Socket)asyncResult.AsyncState).EndAccept(asyncResult).Close(); } catch { }
                 return;
             }
             try
@@ -125,10 +126,31 @@ namespace Lib.NetworkEngine.Tcp
             catch (SocketException socketE)
             {
                 Logger.Error(LogType, $"OnAccept, SocketException, error code: {socketE.ErrorCode}", socketE);
+                AcceptNext(asyncResult);
             }
             catch (Exception e)
             {
                 Logger.Error(LogType, "OnAccept error.", e);
+                AcceptNext(asyncResult);
+            }
+        }
+
+        /// <summary>
+        /// 接收客户端失败后，继续监听下一个客户端
+        /// </summary>
+        /// <param name="asyncResult"></param>
+        private void AcceptNext(IAsyncResult asyncResult)
+        {
+            try
+            {
+                if (!disposedValue && asyncResult.AsyncState == _socket)
+                {
+                    _socket.BeginAccept(OnAccept, _socket);
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error(LogType, "AcceptNext error.", e);
             }
         }
 

@@ -94,6 +94,7 @@ public class TcpServerSync : IDisposable
         if (disposedValue)
         {
             Logger.Info(LogType, "[OnAccept]stop to OnAccept client.");
+            try { ((Socket)asyncResult.AsyncState).EndAccept(asyncResult).Close(); } catch { }
             return;
         }
 
@@ -133,10 +134,30 @@ public class TcpServerSync : IDisposable
         catch (SocketException exception)
         {
             Logger.Error(LogType, $"OnAccept, SocketException, error code: {exception.ErrorCode}", exception);
+            AcceptNext(asyncResult);
         }
         catch (Exception exception)
         {
             Logger.Error(LogType, "OnAccept error.", exception);
+            AcceptNext(asyncResult);
+        }
+    }
+    /// <summary>
+    /// 接收客户端失败后，继续监听下一个客户端
+    /// </summary>
+    /// <param name="asyncResult"></param>
+    private void AcceptNext(IAsyncResult asyncResult)
+    {
+        try
+        {
+            if (!disposedValue && asyncResult.AsyncState == _socket)
+            {
+                _socket.BeginAccept(OnAccept, _socket);
+            }
+        }
+        catch (Exception exception)
+        {
+            Logger.Error(LogType, "AcceptNext error.", exception);
         }
     }
     private async void RecvAsync(Session session)

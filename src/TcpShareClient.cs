@@ -271,9 +271,7 @@ public sealed class TcpShareClient : IDisposable
             sendList.AddRange(message);
 
             var sendArray = sendList.ToArray();
-            _socket?.Send(sendArray, 0, sendArray.Length, SocketFlags.None);
-
-            return true;
+            return _socket?.Send(sendArray, 0, sendArray.Length, SocketFlags.None) > 0;
         }
         catch (SocketException exception)
         {

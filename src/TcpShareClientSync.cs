@@ -278,8 +278,7 @@ namespace Lib.NetworkEngine.Tcp
                 sendMsg.AddRange(BitConverter.GetBytes(message.Length));
                 sendMsg.AddRange(message);
                 var sendMsgArry = sendMsg.ToArray();
-                _socket?.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None);
-                return true;
+                return _socket?.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None) > 0;
             }
             catch (SocketException ex)
             {

@@ -108,7 +108,12 @@ namespace Lib.NetworkEngine.Tcp
                     if (!SendToClient(message, session))
                     {
                         Logger.Error(LogType, $"Send to client message({cmd}) error, {session.RemoteIp} {session.RemotePort}");
+                        success = false;
                     }
+                }
+                else
+                {
+                    success = false;
                 }
             }
             catch (Exception ex)

@@ -100,4 +100,32 @@ public class ServerTests
         Net.Until(() => sessions.Count == 3);
         Assert.Equal(1, sessions.Last());
     }
+
+    [Theory]
+    [InlineData(nameof(TcpServer))]
+    [InlineData(nameof(TcpServerSync))]
+    [InlineData(nameof(TcpServerExport))]
+    public void AFailedAcceptDoesNotStopTheNextClient(string server)
+    {
+        int port = Net.FreePort();
+        var sessions = new ConcurrentQueue<int>();
+        TcpSessionChange failOnce = count =>
+        {
+            sessions.Enqueue(count);
+            if (sessions.Count == 1) throw new InvalidOperationException("the first accept fails");
+        };
+        using IDisposable _ = server switch
+        {
+            nameof(TcpServer) => new TcpServer(IPAddress.Loopback, port, "AcceptTest.log", 4) { SessionChange = failOnce },
+            nameof(TcpServerSync) => new TcpServerSync(IPAddress.Loopback, port, "AcceptTest.log", 4) { SessionChange = failOnce },
+            _ => new TcpServerExport(IPAddress.Loopback, port, "AcceptTest.log", 4) { SessionChange = failOnce },
+        };
+        using var first = Net.Connect(port);
+        Net.Until(() => sessions.Count == 1);
+
+        using var second = Net.Connect(port, "127.0.0.2");
+
+        Net.Until(() => sessions.Count == 2);
+        Assert.Equal([1, 2], sessions);
+    }
 }

@@ -83,6 +83,10 @@ public class ShareTests
         Net.Until(() => atClient.Count == 1);
         Assert.Equal("127.0.0.1", atClient.Single().RemoteIp);
         Assert.Equal(Big, atClient.Single().Payload);
+
+        service.Dispose();
+        Net.Until(() => !client.IsConnected);
+        Assert.False(client.SendMsg(Bytes("lost")));
     }
 
     [Fact]
@@ -120,6 +124,7 @@ public class ShareTests
 
         first.Dispose();
         Net.Until(() => events.Contains(false));
+        Assert.False(client.SendMsg(Bytes("lost")));
         using var second = new TcpShareService(IPAddress.Loopback, port, "ShareReconnectTest.log") { ReceiveMessage = atService.Enqueue };
 
         Net.Until(() => events.SkipWhile(connected => connected).Contains(true), 20000);
