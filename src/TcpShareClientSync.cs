@@ -249,7 +249,7 @@ namespace Lib.NetworkEngine.Tcp
         private int DecodeHeader(byte[] headerInfo)
         {
             var sessionFlag = BitConverter.ToUInt32(headerInfo, 0);
-            if (sessionFlag == 1228162121u)
+            if (sessionFlag == 0x49344449u)
             {
                 var infoLength = BitConverter.ToInt32(headerInfo, sizeof(uint));
                 return infoLength;
@@ -274,7 +274,7 @@ namespace Lib.NetworkEngine.Tcp
             try
             {
                 List<byte> sendMsg = [];
-                sendMsg.AddRange(BitConverter.GetBytes(1228162121));
+                sendMsg.AddRange(BitConverter.GetBytes(0x49344449));
                 sendMsg.AddRange(BitConverter.GetBytes(message.Length));
                 sendMsg.AddRange(message);
                 var sendMsgArry = sendMsg.ToArray();

@@ -23,7 +23,7 @@ namespace Lib.NetworkEngine.Tcp
         protected override int DecodeCommandSize(Session session)
         {
             var sessionFlag = BitConverter.ToUInt32(session.InfoHeadBuffer, 0);
-            if (sessionFlag == 1228162121u)
+            if (sessionFlag == 0x49344449u)
             {
                 var infoLength = BitConverter.ToInt32(session.InfoHeadBuffer, sizeof(uint));
                 session.InfoDataBuffer = new byte[infoLength];
@@ -134,7 +134,7 @@ namespace Lib.NetworkEngine.Tcp
         private static bool SendToClient(byte[] message, Session session)
         {
             List<byte> sendMsg = [];
-            sendMsg.AddRange(BitConverter.GetBytes(1228162121));
+            sendMsg.AddRange(BitConverter.GetBytes(0x49344449));
             sendMsg.AddRange(BitConverter.GetBytes(message.Length));
             sendMsg.AddRange(message);
             var sendMsgArry = sendMsg.ToArray();
