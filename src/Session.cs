@@ -36,8 +36,7 @@ namespace Lib.NetworkEngine.TCP
             }
             catch (Exception ex)
             {
-                string sLogType = "Session.log";
-                Logger.Error(sLogType, $"Session Shutdown. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
+                Logger.Error("Session.log", $"Session Shutdown. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
             }
             try
             {
@@ -45,8 +44,7 @@ namespace Lib.NetworkEngine.TCP
             }
             catch (Exception ex)
             {
-                string sLogType = "Session.log";
-                Logger.Error(sLogType, $"Session Disconnect. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
+                Logger.Error("Session.log", $"Session Disconnect. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
             }
             try
             {
@@ -54,8 +52,7 @@ namespace Lib.NetworkEngine.TCP
             }
             catch (Exception ex)
             {
-                string sLogType = "Session.log";
-                Logger.Error(sLogType, $"Session close. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
+                Logger.Error("Session.log", $"Session close. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
             }
             try
             {
@@ -63,8 +60,7 @@ namespace Lib.NetworkEngine.TCP
             }
             catch (Exception ex)
             {
-                string sLogType = "Session.log";
-                Logger.Error(sLogType, $"Session Dispose. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
+                Logger.Error("Session.log", $"Session Dispose. session id: {Guid}, IP: {RemoteIp}, port: {RemotePort}, headSize {InfoHeadBuffer?.Length}", ex);
             }
             SockeClient = null;
         }

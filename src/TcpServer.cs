@@ -370,7 +370,7 @@ namespace Lib.NetworkEngine.Tcp
             }
             catch (Exception ex)
             {
-                Logger.Error(LogType, ("Dispose Process" + _ipAddress?.ToString()), ex);
+                Logger.Error(LogType, "Dispose Process" + _ipAddress?.ToString(), ex);
             }
         }
         public virtual void Dispose()

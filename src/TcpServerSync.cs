@@ -48,8 +48,7 @@ public class TcpServerSync : IDisposable
         {
             try
             {
-                var keys = _sessions.Keys;
-                foreach (var key in keys)
+                foreach (var key in _sessions.Keys)
                 {
                     if (_sessions.TryGetValue(key, out var client))
                     {
@@ -319,8 +318,7 @@ public class TcpServerSync : IDisposable
     {
         try
         {
-            var keys = _sessions.Keys;
-            foreach (var key in keys)
+            foreach (var key in _sessions.Keys)
             {
                 if (_sessions.TryGetValue(key, out var client))
                 {

@@ -74,7 +74,7 @@ public sealed class TcpShareClient : IDisposable
                     {
                         var state = new TcpInfo();
                         _socket?.BeginReceive(InfoSizeBuffer, 0, InfoSizeBuffer.Length, SocketFlags.None,
-                            new AsyncCallback(ReadInfoSizeCallback), state);
+                            ReadInfoSizeCallback, state);
                     }
                     Logger.Info(_logType, "----------------------------------------------------");
                     ConnectedEvent?.Invoke(IpAddress.ToString(), IsConnected);
@@ -149,7 +149,7 @@ public sealed class TcpShareClient : IDisposable
                     Logger.Info(_logType, $"ReadInfoSizeCallback Index {tcpInfo.Index}");
                     InfoSizeBuffer.ClearArry();
                     _socket.BeginReceive(InfoSizeBuffer, 0, InfoSizeBuffer.Length, SocketFlags.None,
-                            new AsyncCallback(ReadInfoSizeCallback), tcpInfo);
+                            ReadInfoSizeCallback, tcpInfo);
                 }
                 else
                 {
@@ -164,14 +164,14 @@ public sealed class TcpShareClient : IDisposable
                         data.Buffer = new byte[tcpInfo.Lenght];
                     }
                     _socket.BeginReceive(data.Buffer, 0, tcpInfo.Lenght, SocketFlags.None,
-                        new AsyncCallback(ReadInfoDataCallback), tcpInfo);
+                        ReadInfoDataCallback, tcpInfo);
                 }
             }
             else
             {
                 tcpInfo.ReadOffset += dataRead;
                 _socket.BeginReceive(InfoSizeBuffer, tcpInfo.ReadOffset, InfoSizeBuffer.Length - tcpInfo.ReadOffset, SocketFlags.None,
-                    new AsyncCallback(ReadInfoSizeCallback), tcpInfo);
+                    ReadInfoSizeCallback, tcpInfo);
             }
         }
         catch (SocketException ex)
@@ -222,13 +222,13 @@ public sealed class TcpShareClient : IDisposable
                 tcpInfo.Lenght = 0;
                 tcpInfo.ReadOffset = 0;
                 _socket.BeginReceive(InfoSizeBuffer, 0, InfoSizeBuffer.Length, SocketFlags.None,
-                        new AsyncCallback(ReadInfoSizeCallback), tcpInfo);
+                        ReadInfoSizeCallback, tcpInfo);
             }
             else
             {
                 tcpInfo.ReadOffset += dataRead;
                 _socket.BeginReceive(data.Buffer, tcpInfo.ReadOffset, tcpInfo.Lenght - tcpInfo.ReadOffset, SocketFlags.None,
-                        new AsyncCallback(ReadInfoDataCallback), tcpInfo);
+                        ReadInfoDataCallback, tcpInfo);
             }
         }
         catch (SocketException ex)
@@ -247,8 +247,7 @@ public sealed class TcpShareClient : IDisposable
         uint nowCode = BitConverter.ToUInt32(headerInfo, 0);
         if (nowCode == 0x49344449)//判断是否是对的协议头
         {
-            var size = BitConverter.ToInt32(headerInfo, 4);
-            return size;
+            return BitConverter.ToInt32(headerInfo, 4);
         }
 
         throw new Exception($"Bad Header Received on.");
@@ -267,7 +266,7 @@ public sealed class TcpShareClient : IDisposable
             //封上包头
             List<byte> sendList = new List<byte>();
             sendList.AddRange(BitConverter.GetBytes((uint)0x49344449));
-            sendList.AddRange(BitConverter.GetBytes((Int32)message.Length));
+            sendList.AddRange(BitConverter.GetBytes(message.Length));
             sendList.AddRange(message);
 
             var sendArray = sendList.ToArray();

@@ -116,7 +116,7 @@ namespace Lib.NetworkEngine.Tcp
                 InfoDataBuffers[i].Buffer = null;
                 InfoDataBuffers[i] = null;
             }
-            Extension.ClearArry(InfoDataBuffers);
+            InfoDataBuffers.ClearArry();
             InfoDataBuffers = null;
             Logger.Info(_logType, $"Stopping Process（DoWork）. {IpAddress} {Port}");
         }
@@ -251,8 +251,7 @@ namespace Lib.NetworkEngine.Tcp
             var sessionFlag = BitConverter.ToUInt32(headerInfo, 0);
             if (sessionFlag == 0x49344449u)
             {
-                var infoLength = BitConverter.ToInt32(headerInfo, sizeof(uint));
-                return infoLength;
+                return BitConverter.ToInt32(headerInfo, sizeof(uint));
             }
             throw new Exception("Bad Header Received on.");
         }

@@ -107,8 +107,7 @@ namespace Lib.NetworkEngine.Tcp
             sendMsg.AddRange(BitConverter.GetBytes(message.Length));
             sendMsg.AddRange(message);
             var sendMsgArry = sendMsg.ToArray();
-            var count = session.SockeClient.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None);
-            return count > 0;
+            return session.SockeClient.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None) > 0;
         }
 
         #endregion
