@@ -4,7 +4,7 @@ namespace Lib.NetworkEngine.Tcp
     {
         public int ReadOffset { get; set; }
 
-        public int Lenght { get; set; }
+        public int Length { get; set; }
 
         public int Index { get; set; }
     }

@@ -109,9 +109,9 @@ namespace Lib.NetworkEngine.Tcp
                         InfoHeadBuffer = new byte[_headSize],
                     };
 
-                    if (_sessions.TryRemove(session.RemoteIp, out var temSession))
+                    if (_sessions.TryRemove(session.RemoteIp, out var oldSession))
                     {
-                        temSession.Close();
+                        oldSession.Close();
                     }
 
                     _sessions.TryAdd(session.RemoteIp, session);

@@ -104,22 +104,22 @@ public class TcpServerSync : IDisposable
                 throw new Exception("socket is null.");
             }
 
-            var localSocket = socket.EndAccept(asyncResult);
-            if (localSocket.RemoteEndPoint is IPEndPoint remoteIP && localSocket.LocalEndPoint is IPEndPoint localIPEndPoint)
+            var client = socket.EndAccept(asyncResult);
+            if (client.RemoteEndPoint is IPEndPoint clientPoint && client.LocalEndPoint is IPEndPoint localPoint)
             {
                 var session = new Session
                 {
-                    SockeClient = localSocket,
-                    RemoteIp = remoteIP.Address.ToString(),
-                    RemotePort = remoteIP.Port,
+                    SockeClient = client,
+                    RemoteIp = clientPoint.Address.ToString(),
+                    RemotePort = clientPoint.Port,
 
-                    LocalIP = localIPEndPoint.Address.ToString(),
-                    LocalPort = localIPEndPoint.Port,
+                    LocalIP = localPoint.Address.ToString(),
+                    LocalPort = localPoint.Port,
                     InfoHeadBuffer = new byte[_headSize]
                 };
-                if (_sessions.TryRemove(session.RemoteIp, out var s))
+                if (_sessions.TryRemove(session.RemoteIp, out var oldSession))
                 {
-                    s.Close();
+                    oldSession.Close();
                 };
                 _sessions.TryAdd(session.RemoteIp, session);
                 SessionChange?.Invoke(_sessions.Count);
@@ -192,7 +192,7 @@ public class TcpServerSync : IDisposable
     }
     private int ReadDataSize(Session session)
     {
-        int re = 0;
+        int dataSize = 0;
         while (!disposedValue && session.SockeClient != null)
         {
             try
@@ -201,7 +201,7 @@ public class TcpServerSync : IDisposable
                             session.InfoHeadBuffer.Length - session.ReadOffset, SocketFlags.None);
                 if (size == 0)
                 {
-                    re = 0;
+                    dataSize = 0;
                     Logger.Info(LogType, "[RecvAsync]Read the size is 0. Client has stop send data.");
                     CloseSession(session);
                     break;
@@ -210,7 +210,7 @@ public class TcpServerSync : IDisposable
                 if ((size + session.ReadOffset) == session.InfoHeadBuffer.Length)
                 {
                     session.ReadOffset = 0;
-                    re = DecodeCommandSize(session);
+                    dataSize = DecodeCommandSize(session);
                     break;
                 }
                 else
@@ -220,18 +220,18 @@ public class TcpServerSync : IDisposable
             }
             catch (SocketException exception)
             {
-                re = 0;
+                dataSize = 0;
                 Logger.Error(LogType, $"ReadDataSize, SocketException, error code: {exception.ErrorCode}", exception);
                 CloseSession(session);
             }
             catch (Exception exception)
             {
-                re = 0;
+                dataSize = 0;
                 Logger.Error(LogType, $"ReadDataSize error. client ip: {session.RemoteIp}, client port: {session.RemotePort}, ReadOffset {session.ReadOffset}", exception);
                 CloseSession(session);
             }
         }
-        return re;
+        return dataSize;
     }
     private void ReadData(Session session)
     {
@@ -285,9 +285,9 @@ public class TcpServerSync : IDisposable
     }
     protected virtual int DecodeCommandSize(Session session)
     {
-        int re = BitConverter.ToInt32(session.InfoHeadBuffer, 0) - 4;
-        session.InfoDataBuffer = new byte[re];
-        return re;
+        int dataSize = BitConverter.ToInt32(session.InfoHeadBuffer, 0) - 4;
+        session.InfoDataBuffer = new byte[dataSize];
+        return dataSize;
     }
     protected virtual void DecodeCommand(Session session)
     {

@@ -143,8 +143,8 @@ public sealed class TcpShareClient : IDisposable
             if (dataRead + tcpInfo.ReadOffset == InfoSizeBuffer.Length)
             {
                 tcpInfo.ReadOffset = 0;
-                tcpInfo.Lenght = DecodeCommandSize(InfoSizeBuffer);
-                if (tcpInfo.Lenght == 0)
+                tcpInfo.Length = DecodeCommandSize(InfoSizeBuffer);
+                if (tcpInfo.Length == 0)
                 {
                     Logger.Info(_logType, $"ReadInfoSizeCallback Index {tcpInfo.Index}");
                     InfoSizeBuffer.ClearArry();
@@ -157,13 +157,13 @@ public sealed class TcpShareClient : IDisposable
                     if (CycleBufferIndex >= CycleBufferSize)
                         CycleBufferIndex = 0;
                     var data = InfoDataBuffers[CycleBufferIndex];
-                    data.ShouldLength = tcpInfo.Lenght;
+                    data.ShouldLength = tcpInfo.Length;
                     tcpInfo.Index = CycleBufferIndex;
-                    if (data.Buffer.Length < tcpInfo.Lenght)
+                    if (data.Buffer.Length < tcpInfo.Length)
                     {
-                        data.Buffer = new byte[tcpInfo.Lenght];
+                        data.Buffer = new byte[tcpInfo.Length];
                     }
-                    _socket.BeginReceive(data.Buffer, 0, tcpInfo.Lenght, SocketFlags.None,
+                    _socket.BeginReceive(data.Buffer, 0, tcpInfo.Length, SocketFlags.None,
                         ReadInfoDataCallback, tcpInfo);
                 }
             }
@@ -210,16 +210,16 @@ public sealed class TcpShareClient : IDisposable
                 throw new Exception($"Read the data size is 0. Tcp has some problem.");
             }
             var data = InfoDataBuffers[CycleBufferIndex];
-            if (dataRead + tcpInfo.ReadOffset == tcpInfo.Lenght)
+            if (dataRead + tcpInfo.ReadOffset == tcpInfo.Length)
             {
-                data.RealLength = tcpInfo.Lenght;
+                data.RealLength = tcpInfo.Length;
                 if (tcpInfo.Index != data.Index || tcpInfo.Index != CycleBufferIndex || data.Index != CycleBufferIndex)
                 {
                     Logger.Info(_logType, $"Decode Index {tcpInfo.Index}-{data.Index}-{CycleBufferIndex}");
                 }
                 DecodeContent(data);
 
-                tcpInfo.Lenght = 0;
+                tcpInfo.Length = 0;
                 tcpInfo.ReadOffset = 0;
                 _socket.BeginReceive(InfoSizeBuffer, 0, InfoSizeBuffer.Length, SocketFlags.None,
                         ReadInfoSizeCallback, tcpInfo);
@@ -227,7 +227,7 @@ public sealed class TcpShareClient : IDisposable
             else
             {
                 tcpInfo.ReadOffset += dataRead;
-                _socket.BeginReceive(data.Buffer, tcpInfo.ReadOffset, tcpInfo.Lenght - tcpInfo.ReadOffset, SocketFlags.None,
+                _socket.BeginReceive(data.Buffer, tcpInfo.ReadOffset, tcpInfo.Length - tcpInfo.ReadOffset, SocketFlags.None,
                         ReadInfoDataCallback, tcpInfo);
             }
         }

@@ -59,7 +59,7 @@ namespace Lib.NetworkEngine.Tcp
             Logger.Info(_logType, $"Starting Process（DoWork） {IpAddress}  {Port}");
             while (!disposedValue)
             {
-                bool hasEcx = false;
+                bool isError = false;
                 try
                 {
                     if (_socket == null || !_socket.Connected)
@@ -92,16 +92,16 @@ namespace Lib.NetworkEngine.Tcp
                 }
                 catch (SocketException ex)
                 {
-                    hasEcx = true;
+                    isError = true;
                     Logger.Error(_logType, $"Unable to connect {IpAddress} {Port}, error code: {ex.ErrorCode}");
                 }
                 catch (Exception ex)
                 {
-                    hasEcx = true;
+                    isError = true;
                     Logger.Error(_logType, "Connect error.", ex);
                 }
 
-                if (hasEcx)
+                if (isError)
                 {
                     CloseChannel();
                     _autoResetEvent.WaitOne(5000);
@@ -133,7 +133,7 @@ namespace Lib.NetworkEngine.Tcp
                     try
                     {
                         ReadDataSize(tcpInfo);
-                        if (tcpInfo.Lenght > 0)
+                        if (tcpInfo.Length > 0)
                         {
                             ++CycleBufferIndex;
                             if (CycleBufferIndex >= CycleBufferSize)
@@ -141,18 +141,18 @@ namespace Lib.NetworkEngine.Tcp
                                 CycleBufferIndex = 0;
                             }
                             var data = InfoDataBuffers[CycleBufferIndex];
-                            data.ShouldLength = tcpInfo.Lenght;
+                            data.ShouldLength = tcpInfo.Length;
                             tcpInfo.Index = CycleBufferIndex;
 
-                            if (data.Buffer.Length < tcpInfo.Lenght)
+                            if (data.Buffer.Length < tcpInfo.Length)
                             {
-                                data.Buffer = new byte[tcpInfo.Lenght];
+                                data.Buffer = new byte[tcpInfo.Length];
                             }
                             ReadData(tcpInfo, data);
                         }
                         else
                         {
-                            Logger.Info(_logType,$"[RecvSync]data size is {tcpInfo.Lenght}");
+                            Logger.Info(_logType,$"[RecvSync]data size is {tcpInfo.Length}");
                         }
                     }
                     catch (Exception ex)
@@ -189,7 +189,7 @@ namespace Lib.NetworkEngine.Tcp
                     if (num + tcpInfo.ReadOffset == InfoSizeBuffer.Length) //消息接收够了一个整包长度
                     {
                         tcpInfo.ReadOffset = 0;
-                        tcpInfo.Lenght = DecodeHeader(InfoSizeBuffer);
+                        tcpInfo.Length = DecodeHeader(InfoSizeBuffer);
                         break;
                     }
                     tcpInfo.ReadOffset += num;
@@ -213,21 +213,21 @@ namespace Lib.NetworkEngine.Tcp
             {
                 try
                 {
-                    var num = _socket.Receive(data.Buffer, tcpInfo.ReadOffset, tcpInfo.Lenght - tcpInfo.ReadOffset, SocketFlags.None);
+                    var num = _socket.Receive(data.Buffer, tcpInfo.ReadOffset, tcpInfo.Length - tcpInfo.ReadOffset, SocketFlags.None);
                     if (num == 0)
                     {
                         Logger.Info(_logType, "[RecvAsync]Read the size is 0. Client has stop send data.");
                         CloseChannel();
                         break;
                     }
-                    if (num + tcpInfo.ReadOffset == tcpInfo.Lenght)//消息接收够了一个整包长度
+                    if (num + tcpInfo.ReadOffset == tcpInfo.Length)//消息接收够了一个整包长度
                     {
-                        data.RealLength = tcpInfo.Lenght;
+                        data.RealLength = tcpInfo.Length;
                         if (tcpInfo.Index != data.Index || tcpInfo.Index != CycleBufferIndex || data.Index != CycleBufferIndex) {
                             Logger.Info(_logType, $"Decode Index {tcpInfo.Index}-{data.Index}-{CycleBufferIndex}");
                         }
                         DecodeContent(data);
-                        tcpInfo.Lenght = 0;
+                        tcpInfo.Length = 0;
                         tcpInfo.ReadOffset = 0;
                         break;
                     }
@@ -276,8 +276,8 @@ namespace Lib.NetworkEngine.Tcp
                 sendMsg.AddRange(BitConverter.GetBytes(0x49344449));
                 sendMsg.AddRange(BitConverter.GetBytes(message.Length));
                 sendMsg.AddRange(message);
-                var sendMsgArry = sendMsg.ToArray();
-                return _socket?.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None) > 0;
+                var sendArray = sendMsg.ToArray();
+                return _socket?.Send(sendArray, 0, sendArray.Length, SocketFlags.None) > 0;
             }
             catch (SocketException ex)
             {

@@ -137,8 +137,8 @@ namespace Lib.NetworkEngine.Tcp
             sendMsg.AddRange(BitConverter.GetBytes(0x49344449));
             sendMsg.AddRange(BitConverter.GetBytes(message.Length));
             sendMsg.AddRange(message);
-            var sendMsgArry = sendMsg.ToArray();
-            return session.SockeClient.Send(sendMsgArry, 0, sendMsgArry.Length, SocketFlags.None) > 0;
+            var sendArray = sendMsg.ToArray();
+            return session.SockeClient.Send(sendArray, 0, sendArray.Length, SocketFlags.None) > 0;
         }
 
         #endregion
